@@ -49,5 +49,6 @@ public enum DriverUpdateStatus
 {
     UpToDate,
     UpdateAvailable,
-    Unknown
+    Unknown,
+    NotDetected
 }

@@ -90,13 +90,13 @@ namespace WindowsMaintenanceTool.Services
             needsUpdate += allDrivers.Count(d => d.Status == DriverUpdateStatus.UpdateAvailable);
 
             snapshot.ItemsNeedingUpdateCount = needsUpdate;
-            // The thresholds work like this: 0 gives UpToDate, 1 or 2 gives SomeUpdatesAvailable,
-            // and 3 or more gives UpdatesAvailable.
+            // The thresholds work like this: 0 gives Excellent, 1 or 2 gives UpdatesAvailable,
+            // and 3 or more gives AttentionRequired.
             snapshot.OverallStatus = needsUpdate == 0
-                ? OverallDeviceStatus.UpToDate
+                ? OverallDeviceStatus.Excellent
                 : needsUpdate <= 2
-                    ? OverallDeviceStatus.SomeUpdatesAvailable
-                    : OverallDeviceStatus.UpdatesAvailable;
+                    ? OverallDeviceStatus.UpdatesAvailable
+                    : OverallDeviceStatus.AttentionRequired;
 
             return snapshot;
         }
