@@ -7,7 +7,7 @@ namespace WindowsMaintenanceTool.Services;
 
 public static class SettingsService
 {
-    private static readonly string SettingsDirectory = Path.Combine(
+    internal static readonly string SettingsDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "WindowsMaintenanceTool");
 
