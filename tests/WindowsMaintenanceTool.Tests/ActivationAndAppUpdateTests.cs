@@ -12,7 +12,6 @@ public class ActivationAndAppUpdateTests
 
     private static void StoreLicense(string hardwareId, DateTime? lastValidationUtc)
     {
-        Directory.CreateDirectory(TestEnvironment.SettingsFolder);
         File.WriteAllText(LicenseFile, JsonSerializer.Serialize(new LicenseInfo
         {
             ActivationKey = "TEST-KEY", HardwareId = hardwareId, ActivatedAtUtc = DateTime.UtcNow.AddDays(-30), LastSuccessfulValidationUtc = lastValidationUtc,

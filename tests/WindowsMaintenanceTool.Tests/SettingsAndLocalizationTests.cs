@@ -32,7 +32,6 @@ public class SettingsAndLocalizationTests
     [InlineData("{\"WindowWidth\": \"wide\"}")]
     public void A_malformed_settings_file_gives_the_defaults(string content)
     {
-        Directory.CreateDirectory(TestEnvironment.SettingsFolder);
         File.WriteAllText(SettingsFile, content);
 
         var loaded = SettingsService.Load();

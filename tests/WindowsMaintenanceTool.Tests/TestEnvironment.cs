@@ -25,6 +25,7 @@ public static class TestEnvironment
     {
         foreach (var (variable, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("TEMP", "temp"), ("WINDIR", "windows") })
             Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Scratch, folder)).FullName);
+        Directory.CreateDirectory(SettingsFolder);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "windows-tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         UnreachableUrl = $"http://127.0.0.1:{FreePort()}";
         Environment.SetEnvironmentVariable("WMT_ACTIVATION_SERVER_URL", UnreachableUrl);
