@@ -42,10 +42,17 @@ public static class ActivationService
     private static readonly string LicenseFilePath = Path.Combine(SettingsService.SettingsDirectory, "license.json");
 
     /// <summary>
+    /// Read from WMI once: the start check, the activation window and the activation all use it.
+    /// </summary>
+    private static readonly Lazy<string> DeviceId = new(ComputeDeviceId);
+
+    public static string GetDeviceId() => DeviceId.Value;
+
+    /// <summary>
     /// A SHA-256 hex hash of this machine's name and of the hardware identifiers WMI gives, so the
     /// same machine always gets the same ID.
     /// </summary>
-    public static string GetDeviceId()
+    private static string ComputeDeviceId()
     {
         var parts = new List<string> { Environment.MachineName };
         var sources = new[]
