@@ -257,6 +257,8 @@ public class MaintenanceService
         foreach (var subFolder in subFolders)
         {
             if (token.IsCancellationRequested) return;
+            // A junction or symbolic link is not followed, so nothing outside folderPath is deleted.
+            if (new DirectoryInfo(subFolder).Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
 
             int subDeleted = 0, subSkipped = 0;
             DeleteContentsRecursively(subFolder, token, ref subDeleted, ref subSkipped);

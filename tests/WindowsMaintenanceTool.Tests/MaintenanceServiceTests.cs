@@ -76,6 +76,19 @@ public class MaintenanceServiceTests
     }
 
     [Fact]
+    public async Task CleanTempFolder_does_not_follow_a_link_out_of_the_folder()
+    {
+        var root = TestEnvironment.NewFolder();
+        var outside = TestEnvironment.NewFolder();
+        TestEnvironment.WriteFiles(outside, "keep.txt");
+        Directory.CreateSymbolicLink(Path.Combine(root, "link"), outside);
+
+        await new MaintenanceService().CleanTempFolderAsync(root, "CLEAN_TEMP", "Clean Temp", None);
+
+        Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));
+    }
+
+    [Fact]
     public async Task CleanPaths_empties_the_folders_and_deletes_the_single_files()
     {
         var root = TestEnvironment.NewFolder();
