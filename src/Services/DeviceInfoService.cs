@@ -371,11 +371,12 @@ public static class DeviceInfoService
                 ? drive.Name.TrimEnd('\\')
                 : drive.VolumeLabel + " (" + drive.Name.TrimEnd('\\') + ")";
 
-            // Default until refined below.
-            string mediaLabel = mediaMap.Values.FirstOrDefault() ?? "Unknown";
+            // Default until refined below: the Storage media type of the disk holding this volume.
+            var diskModel = GetDiskModel(drive.Name.TrimEnd('\\'));
+            string mediaLabel = mediaMap.TryGetValue(diskModel, out var media) ? media : "Unknown";
 
-            // Any NVMe hint takes precedence over the Storage media type.
-            if (nvmeModelHints.Any())
+            // An NVMe hint for that disk takes precedence over the Storage media type.
+            if (nvmeModelHints.Contains(diskModel, StringComparer.OrdinalIgnoreCase))
                 mediaLabel = "NVMe";
 
             result.Add(new StorageDiskInfo
@@ -389,6 +390,27 @@ public static class DeviceInfoService
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Model of the physical disk that holds the volume (e.g. "C:"), found through its partition;
+    /// "" when WMI can't tell.
+    /// </summary>
+    private static string GetDiskModel(string volume)
+    {
+        try
+        {
+            using var logicalDisk = new ManagementObject($"Win32_LogicalDisk.DeviceID=\"{volume}\"");
+            foreach (ManagementObject partition in logicalDisk.GetRelated("Win32_DiskPartition"))
+                foreach (ManagementObject disk in partition.GetRelated("Win32_DiskDrive"))
+                    return disk["Model"]?.ToString() ?? "";
+        }
+        catch
+        {
+            // optional
+        }
+
+        return "";
     }
 
     private static int ToInt(object? value)
