@@ -162,9 +162,11 @@ public static class DeviceInfoService
 
         // Replace misleading 1 GB / shared-only values with dedicated GPU memory from WDDM counters.
         var dedicatedLimit = GetGpuDedicatedLimitFromPerformanceCounters();
-        // When no counter can be read, the limit is 0 and the WMI text is kept.
-        if (result.Count > 0 && dedicatedLimit > 0)
-            result[0].VramText = FormatBytesGb(dedicatedLimit);
+        // The limit is the largest across adapters, so it goes to the first dedicated card, else to
+        // the first adapter. When no counter can be read, the limit is 0 and the WMI text is kept.
+        var largestGpu = result.FirstOrDefault(g => g.GpuType == "Dedicated") ?? result.FirstOrDefault();
+        if (largestGpu != null && dedicatedLimit > 0)
+            largestGpu.VramText = FormatBytesGb(dedicatedLimit);
 
         return result;
     }
