@@ -71,9 +71,8 @@ public class MaintenanceService
     /// <summary>Cleans the contents of a single folder (e.g. Temp, Windows Temp).</summary>
     public Task<OperationResult> CleanTempFolderAsync(string folderPath, string opKey, string displayName, CancellationToken token)
     {
-        // If the token is already cancelled when Task.Run is called, the lambda never runs and the
-        // returned task is cancelled. Awaiting it then throws instead of yielding a Cancelled
-        // result.
+        // The token is not handed to Task.Run: a cancel before the lambda starts still yields a
+        // Cancelled result instead of a cancelled task that throws when awaited.
         return Task.Run(() =>
         {
             var op = CreateOperation(opKey, displayName);
@@ -106,7 +105,7 @@ public class MaintenanceService
             // This logs only on Success. Failed and Cancelled runs end without a completion line.
             LogOperationEnd(op);
             return op;
-        }, token);
+        });
     }
 
     /// <summary>Cleans a specific list of folders and files (absolute paths), e.g. Windows Error Reporting folders.</summary>
@@ -164,7 +163,7 @@ public class MaintenanceService
 
             LogOperationEnd(op);
             return op;
-        }, token);
+        });
     }
 
     /// <summary>Deletes files in a folder matching one of the glob-style <paramref name="patterns"/> (e.g. thumbcache_*.db).</summary>
@@ -221,7 +220,7 @@ public class MaintenanceService
 
             LogOperationEnd(op);
             return op;
-        }, token);
+        });
     }
 
     /// <summary>
