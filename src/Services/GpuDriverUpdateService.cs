@@ -106,10 +106,12 @@ public static class GpuDriverUpdateService
     {
         var status = DriverUpdateStatus.Unknown;
         // Status stays Unknown if either side is "-". Otherwise the versions are compared as text
-        // after trimming and removing a leading "v", so any textual difference yields
-        // UpdateAvailable.
+        // after trimming and removing a leading "v"; an installed version that is newer than the
+        // latest one, with the same number of parts, also counts as UpToDate. Any other
+        // difference yields UpdateAvailable.
         if (installed != "-" && latest != "-")
             status = string.Equals(NormalizeVersion(installed), NormalizeVersion(latest), StringComparison.OrdinalIgnoreCase)
+                     || IsNewerVersion(NormalizeVersion(installed), NormalizeVersion(latest))
                    ? DriverUpdateStatus.UpToDate
                    : DriverUpdateStatus.UpdateAvailable;
 
@@ -124,6 +126,10 @@ public static class GpuDriverUpdateService
 
     private static string NormalizeVersion(string version) =>
         version.Trim().TrimStart('v', 'V');
+
+    private static bool IsNewerVersion(string installed, string latest) =>
+        Version.TryParse(installed, out var i) && Version.TryParse(latest, out var l)
+        && installed.Split('.').Length == latest.Split('.').Length && i > l;
 
     /// <summary>
     /// NVIDIA exposes driver versions in Device Manager as e.g. 32.0.15.8515;
