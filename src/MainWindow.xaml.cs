@@ -172,6 +172,13 @@ namespace WindowsMaintenanceTool
                 else
                     SetStatus(LocalizationService.Instance.Get("StatusFailed"), StatusKind.Failed);
             }
+            catch (Exception ex)
+            {
+                // An operation that throws instead of returning a result still ends as Failed,
+                // with its message in the log.
+                OnLogLineReceived(ex.Message);
+                SetStatus(LocalizationService.Instance.Get("StatusFailed"), StatusKind.Failed);
+            }
             finally
             {
                 // Runs even if the operation throws, so the buttons are never left disabled.
