@@ -317,6 +317,12 @@ namespace WindowsMaintenanceTool
                 else
                     SetStatus(loc.Get("StatusCompleted"), StatusKind.Success);
             }
+            catch (Exception ex)
+            {
+                // As with a single operation, one that throws ends the run as Failed.
+                OnLogLineReceived(ex.Message);
+                SetStatus(loc.Get("StatusFailed"), StatusKind.Failed);
+            }
             finally
             {
                 SetBusy(false);
